@@ -24,5 +24,15 @@ namespace AddinUpdater
         /// </summary>
         [Option(Required = false, Default = false)]
         public bool RestartCad { get; set; }
+
+        /// <summary>
+        /// Reads the add-in's --Name=value arguments, which only a case-insensitive parser accepts.
+        /// Returns null when they cannot be read.
+        /// </summary>
+        public static Options Parse(string[] args)
+        {
+            var parser = new Parser(settings => settings.CaseSensitive = false);
+            return (parser.ParseArguments<Options>(args) as Parsed<Options>)?.Value;
+        }
     }
 }
