@@ -44,13 +44,13 @@ namespace VelbeBex
         public bool ShouldSave { get; private set; } = false;
 
         /// <summary>
-        /// True only when SetBodies left at least one body; a null list gives false.
+        /// True only when SetBodies left more than one body; a null list gives false.
         /// </summary>
         public bool IsAssembly
         {
             get 
             {
-                return _bodies?.Count > 0;
+                return _bodies?.Count > 1;
             }
         }
 
@@ -72,7 +72,9 @@ namespace VelbeBex
         {
             try
             {
+                DetachEventHandlers();
                 _solidworksDocument = modelDoc;
+                AttachEventHandlers();
                 ShouldSave = _solidworksDocument.GetSaveFlag();
 
                 _documentType = (swDocumentTypes_e)_solidworksDocument.GetType();

@@ -33,6 +33,17 @@ namespace VelbeBex
         /// </summary>
         public event EventHandler Closing;
 
+        public IxlatoDocumentHandler(SldWorks swApp)
+        {
+            _swApp = swApp;
+            _documents = new List<IxlatoDocument>();
+
+            _swApp.ActiveModelDocChangeNotify += OnActiveModelDocChangeNotify;
+            _swApp.FileCloseNotify += OnFileCloseNotify;
+            _swApp.DocumentLoadNotify2 += OnDocumentLoadNotify;
+            _swApp.DestroyNotify += OnDestroyNotify;
+        }
+
         /// <summary>
         /// Gets the active document.
         /// </summary>
