@@ -26,7 +26,10 @@ namespace Utilities
                 using (var client = new HttpClient())
                 using (var content = new MultipartFormDataContent())
                 {
-                    client.DefaultRequestHeaders.TryAddWithoutValidation("Authorization", authToken);
+                    if (!string.IsNullOrEmpty(authToken))
+                    {
+                        client.DefaultRequestHeaders.TryAddWithoutValidation("Authorization", authToken);
+                    }
                     content.Add(new ByteArrayContent(File.ReadAllBytes(filePath)), "file", Path.GetFileName(filePath));
                     HttpResponseMessage response = await client.PostAsync(url ?? _url, content);
                     string body = await response.Content.ReadAsStringAsync();
