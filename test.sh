@@ -7,6 +7,7 @@ if ! command -v mono >/dev/null || ! command -v xvfb-run >/dev/null; then
   apt-get install -y mono-devel xvfb
 fi
 dotnet build tests/Tests.csproj
+dotnet build stubs/SolidWorks/Host/Host.csproj
 runner="$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 home=$(mktemp -d)
 output="$home/xunit.txt"

@@ -22,7 +22,8 @@ namespace VelbeBex
         }
 
         /// <summary>
-        /// Detaching first keeps a refresh with the same model from hooking its events twice.
+        /// SetSolidworksDocument detaches from the old model first, so a refresh with the same model
+        /// does not hook its events twice.
         /// </summary>
         private void AttachEventHandlers()
         {

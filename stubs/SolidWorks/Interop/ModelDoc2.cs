@@ -3,7 +3,6 @@
 // "features":["M6 Thread1"],"material":"AISI 304"}, and reports exactly that. Select, Modify and Save
 // play the user and raise the events SOLIDWORKS raises.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
@@ -36,7 +35,6 @@ namespace SolidWorks.Interop.sldworks
 
         public ModelDocExtension Extension { get; }
         public FeatureManager FeatureManager { get; }
-        public List<string> SelectedNames { get; } = new List<string>();
 
         public ModelDoc2(string path)
         {
@@ -73,7 +71,6 @@ namespace SolidWorks.Interop.sldworks
 
         public void ClearSelection2(bool all)
         {
-            SelectedNames.Clear();
         }
 
         public object GetPartBox(bool rawBox)
@@ -144,12 +141,7 @@ namespace SolidWorks.Interop.sldworks
 
         public bool SelectByID2(string name, string type, double x, double y, double z, bool append, int mark, object callout, int selectOption)
         {
-            if (!append)
-            {
-                _document.SelectedNames.Clear();
-            }
-            _document.SelectedNames.Add(name);
-            return true;
+            return ((object[])_document.GetBodies2((int)swBodyType_e.swAllBodies, false)).Cast<IBody2>().Any(body => body.Name == name);
         }
     }
 

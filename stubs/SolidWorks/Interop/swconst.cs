@@ -3,17 +3,13 @@ namespace SolidWorks.Interop.swconst
 {
     public enum swDocumentTypes_e
     {
-        swDocNONE = 0,
-        swDocPART = 1,
-        swDocASSEMBLY = 2,
-        swDocDRAWING = 3
+        swDocPART = 1
     }
 
     public enum swFileSaveType_e
     {
         swFileSave = 1,
-        swFileSaveAs = 2,
-        swFileSaveAsCopy = 3
+        swFileSaveAs = 2
     }
 
     public enum swSaveAsVersion_e
@@ -23,7 +19,6 @@ namespace SolidWorks.Interop.swconst
 
     public enum swSaveAsOptions_e
     {
-        swSaveAsOptions_Silent = 1,
         swSaveAsOptions_Copy = 2
     }
 
@@ -39,7 +34,6 @@ namespace SolidWorks.Interop.swconst
 
     public enum swBodyType_e
     {
-        swAllBodies = -1,
-        swSolidBody = 0
+        swAllBodies = -1
     }
 }
