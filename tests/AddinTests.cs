@@ -1,10 +1,13 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Reflection.Emit;
+using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
@@ -123,6 +126,12 @@ namespace Tests
             Assert.Equal("Housing", handler.GetActiveDocument().Name);
             app.ActivateDoc("Bracket.SLDPRT");
             Assert.Same(document, handler.GetActiveDocument());
+            string drawing = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Bracket.SLDDRW");
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Bracket.SLDPRT"), drawing, true);
+            app.OpenDoc(drawing);
+            Assert.Equal("Bracket.SLDDRW", handler.GetActiveDocument().Title);
+            Assert.Equal("Bracket.SLDPRT", document.Title);
+            app.CloseDoc("Bracket.SLDDRW");
 
             Guid revision = document.RevisionId;
             bracket.Modify();
@@ -138,6 +147,26 @@ namespace Tests
             Assert.Equal(new[] { "Housing" }, handler.GetOpenDocuments().Select(open => open.Name));
             app.CloseDoc("Housing.SLDPRT");
             Assert.Null(handler.GetActiveDocument());
+        }
+
+        [Fact]
+        public async Task ANewSelectionEndsTheOneBeforeIt()
+        {
+            var session = new AddinSession();
+            ModelDoc2 bracket = session.Open("Bracket.SLDPRT");
+            ModelDoc2 housing = session.Open("Housing.SLDPRT");
+            var replies = new List<string>();
+            session.WebView.CoreWebView2.PageMessageReceived += (sender, reply) => { lock (replies) replies.Add(reply); };
+
+            session.WebView.CoreWebView2.PostWebMessageFromPage("{\"action\":\"startSelection\"}");
+            session.WebView.CoreWebView2.PostWebMessageFromPage("{\"action\":\"startSelection\"}");
+            bracket.Select();
+            Assert.True(SpinWait.SpinUntil(() => { lock (replies) return replies.Count == 2; }, 5000));
+            housing.Select();
+
+            Assert.Equal("", replies[0]);
+            Assert.Equal("Bracket.SLDPRT", (string)JObject.Parse(replies[1])["title"]);
+            Assert.False(File.Exists(Path.Combine(IxlatoAddin.FileCachePath, "Housing.SLDPRT")));
         }
 
         [Fact]
@@ -197,6 +226,19 @@ namespace Tests
                 JArray refused = JArray.Parse(await session.Send(Action("uploadSelections", new JObject { ["uploadUrl"] = uploadUrl })));
                 Assert.Equal("Failed to upload", (string)refused.Single()["error"]);
                 Assert.Equal((string)selected["id"], (string)refused[0]["id"]);
+
+                server.Stop();
+                server = new HttpListener();
+                server.Prefixes.Add(uploadUrl);
+                server.Start();
+                Task<HttpListenerContext> request = server.GetContextAsync();
+                Task<string> reply = session.Send(Action("uploadSelections", new JObject { ["authToken"] = "secret", ["uploadUrl"] = uploadUrl }));
+                using (HttpListenerResponse response = (await request).Response)
+                {
+                    byte[] page = Encoding.UTF8.GetBytes("<html>Service unavailable</html>");
+                    response.OutputStream.Write(page, 0, page.Length);
+                }
+                Assert.Equal((string)selected["id"], (string)JArray.Parse(await reply).Single()["id"]);
             }
             finally
             {

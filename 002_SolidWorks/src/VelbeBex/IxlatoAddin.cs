@@ -121,6 +121,7 @@ namespace VelbeBex
             try
             {
                 Logger.Log("DisconnectFromSW. Clean up", LogLevel.Info);
+                AppDomain.CurrentDomain.AssemblyResolve -= OnAssemblyResolve;
                 UnloadUI();
 
                 //Cleanup cache
@@ -184,12 +185,14 @@ namespace VelbeBex
 
                 addinkey.SetValue("Title", "Ixlato Instant Quoting");
                 addinkey.SetValue("Description", "Ixlato Instant Quoting");
+                addinkey.Close();
 
                 keyname = "Software\\SolidWorks\\AddInsStartup\\{" + t.GUID.ToString() + "}";
                 Microsoft.Win32.RegistryKey addinkey1 = hkcu.CreateSubKey(keyname);
                 // A default value of 1 under AddInsStartup marks the add-in to load at host start
                 // for the current user.
                 addinkey1.SetValue(null, Convert.ToInt32(1), Microsoft.Win32.RegistryValueKind.DWord);
+                addinkey1.Close();
             }
             catch (System.Exception e)
             {

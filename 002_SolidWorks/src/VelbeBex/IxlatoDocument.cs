@@ -34,6 +34,7 @@ namespace VelbeBex
                 return _documentType == swDocumentTypes_e.swDocPART;
             } 
         }
+        public swDocumentTypes_e DocumentType { get { return _documentType; } }
         public string Name { get; private set; }
         public string FileCachePath { get; private set; } = null;
         public string Size { get; private set; }

@@ -65,7 +65,7 @@ namespace VelbeBex
         private int OnFileCloseNotify(string FileName, int reason)
         {
             // Only closing the active document clears it. Closed documents stay in _documents.
-            if (_activeDocument is object && string.Equals(FileName, _activeDocument.Name, StringComparison.OrdinalIgnoreCase))
+            if (_activeDocument is object && string.Equals(Path.GetFileNameWithoutExtension(FileName), _activeDocument.Name, StringComparison.OrdinalIgnoreCase))
             {
                 UpdateActiveDocument(null);
             }
@@ -82,9 +82,10 @@ namespace VelbeBex
         {
             try
             {
-                // Matches on the title without its extension, so "Part1.SLDPRT" finds a document
-                // named "Part1", ignoring case. The first match wins.
-                var activeDocument = _documents.FirstOrDefault((document) => string.Equals(document.Name, Path.GetFileNameWithoutExtension(_swApp.IActiveDoc2?.GetTitle()), StringComparison.OrdinalIgnoreCase));
+                // Matches on the title without its extension and on the document type, so
+                // "Part1.SLDPRT" finds the part named "Part1", ignoring case, and not its drawing.
+                // The first match wins.
+                var activeDocument = _documents.FirstOrDefault((document) => string.Equals(document.Name, Path.GetFileNameWithoutExtension(_swApp.IActiveDoc2?.GetTitle()), StringComparison.OrdinalIgnoreCase) && (int)document.DocumentType == _swApp.IActiveDoc2?.GetType());
 
                 if (activeDocument is null)
                 {

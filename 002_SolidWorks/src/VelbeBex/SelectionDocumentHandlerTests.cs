@@ -204,9 +204,9 @@ namespace VelbeBex
 
         private async Task<string> ClearSavedData(string htmlArgs, string fileName)
         {
+            _selectionDocumentHandler.ClearSelections();
             return await Task.Run(() =>
             {
-                _selectionDocumentHandler.ClearSelections();
                 string filePath = Path.Combine(IxlatoAddin.WorkingPath, fileName + ".json");
                 if (File.Exists(filePath))
                 {
@@ -341,6 +341,8 @@ namespace VelbeBex
             try
             {
                 Logger.Log(string.Format("StartSelection document handler open documents : {0}", opendocuments.Count), LogLevel.Info);
+                // Ends a selection still waiting, so its finally block detaches its handlers.
+                _selectionTaskSource?.TrySetResult("");
                 _selectionTaskSource = new TaskCompletionSource<string>();
                 foreach (IxlatoDocument document in opendocuments)
                 {
@@ -400,6 +402,7 @@ namespace VelbeBex
             catch (Exception ex)
             {
                 Logger.Exception(ex, LogLevel.Error);
+                _selectionTaskSource.TrySetException(ex);
             }
         }
 
@@ -445,6 +448,7 @@ namespace VelbeBex
                 catch (Exception ex)
                 {
                     Logger.Exception(ex, LogLevel.Error);
+                    uploadList.Add(new JObject { { "error", "Failed to upload" }, { "id", selectionDocument.Id }, { "revisionId", selectionDocument.RevisionId } });
                 }
             }
             return JsonConvert.SerializeObject(uploadList);

@@ -1,7 +1,7 @@
 // Stand-in for a SOLIDWORKS part document (ModelDoc2, PartDoc and the objects they hand out). A part is
 // a small JSON file, e.g. {"units":"mm","box":[0,0,0,40,20,5],"bodies":[{"name":"Boss","mesh":false}],
-// "features":["M6 Thread1"],"material":"AISI 304"}, and reports exactly that. Select, Modify and Save
-// play the user and raise the events SOLIDWORKS raises.
+// "features":["M6 Thread1"],"material":"AISI 304"}, and reports exactly that; one named .SLDDRW reports
+// itself a drawing. Select, Modify and Save play the user and raise the events SOLIDWORKS raises.
 using System;
 using System.IO;
 using System.Linq;
@@ -46,7 +46,7 @@ namespace SolidWorks.Interop.sldworks
 
         public new int GetType()
         {
-            return (int)swDocumentTypes_e.swDocPART;
+            return Path.GetExtension(_path).Equals(".SLDDRW", StringComparison.OrdinalIgnoreCase) ? (int)swDocumentTypes_e.swDocDRAWING : (int)swDocumentTypes_e.swDocPART;
         }
 
         public string GetTitle()

@@ -78,7 +78,7 @@ namespace SolidWorks.Interop.sldworks
             ModelDoc2 document = Find(name);
             _documents.Remove(document);
             document.RaiseDestroyNotify2();
-            FileCloseNotify?.Invoke(Path.GetFileNameWithoutExtension(document.GetTitle()), 0);
+            FileCloseNotify?.Invoke(document.GetPathName(), 0);
             IActiveDoc2 = null;
             if (_documents.Count > 0)
             {

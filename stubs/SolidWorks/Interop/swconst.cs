@@ -3,7 +3,8 @@ namespace SolidWorks.Interop.swconst
 {
     public enum swDocumentTypes_e
     {
-        swDocPART = 1
+        swDocPART = 1,
+        swDocDRAWING = 3
     }
 
     public enum swFileSaveType_e
