@@ -150,7 +150,7 @@ namespace Tests
         }
 
         [Fact]
-        public async Task ANewSelectionEndsTheOneBeforeIt()
+        public void ANewSelectionEndsTheOneBeforeIt()
         {
             var session = new AddinSession();
             ModelDoc2 bracket = session.Open("Bracket.SLDPRT");
