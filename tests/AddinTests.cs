@@ -238,7 +238,9 @@ namespace Tests
                     byte[] page = Encoding.UTF8.GetBytes("<html>Service unavailable</html>");
                     response.OutputStream.Write(page, 0, page.Length);
                 }
-                Assert.Equal((string)selected["id"], (string)JArray.Parse(await reply).Single()["id"]);
+                JToken failed = JArray.Parse(await reply).Single();
+                Assert.Equal("Failed to upload", (string)failed["error"]);
+                Assert.Equal((string)selected["id"], (string)failed["id"]);
             }
             finally
             {
