@@ -108,16 +108,14 @@ namespace VelbeBex
                     htmlArgs.Remove("action");
                     int timeout = 30000;
                     Task<string> addinTask = actions[action](htmlArgs.ToString());
-                    string taskResult;
                     if (await Task.WhenAny(addinTask, Task.Delay(timeout)) == addinTask)
                     {
-                        taskResult = await addinTask;
+                        result = await addinTask;
                     }
                     else
                     {
-                        taskResult = "";
+                        result = "";
                     }
-                    result = taskResult;
                 }
             }
             catch (Exception ex)

@@ -144,7 +144,7 @@ namespace VelbeBex
             try
             {
 
-                var basePath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), "Resources", "images");
+                var basePath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Resources", "images");
                 var imagePath = Path.Combine(basePath, "IxlatoTaskPaneIcon.bmp");
                 __TaskpaneView = __SolidWorksApp.CreateTaskpaneView2(imagePath, "Ixlato Instant Quote");
                 // The control created from the ProgID must be a IxlatoHost, otherwise the cast
@@ -191,7 +191,7 @@ namespace VelbeBex
                 Microsoft.Win32.RegistryKey addinkey1 = hkcu.CreateSubKey(keyname);
                 // A default value of 1 under AddInsStartup marks the add-in to load at host start
                 // for the current user.
-                addinkey1.SetValue(null, Convert.ToInt32(1), Microsoft.Win32.RegistryValueKind.DWord);
+                addinkey1.SetValue(null, 1, Microsoft.Win32.RegistryValueKind.DWord);
                 addinkey1.Close();
             }
             catch (System.Exception e)

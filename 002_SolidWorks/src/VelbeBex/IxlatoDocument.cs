@@ -325,7 +325,7 @@ namespace VelbeBex
             {
                 return "";
             }
-            return Uri.EscapeDataString(new string(fileName.Where(c => !Path.GetInvalidFileNameChars().Contains<char>(c)).Take<char>(100).ToArray<char>()));
+            return Uri.EscapeDataString(new string(fileName.Where(c => !Path.GetInvalidFileNameChars().Contains(c)).Take(100).ToArray()));
         }
 
         /// <summary>

@@ -15,9 +15,9 @@ namespace VelbeBex
     public class IxlatoDocumentHandler
     {
         /// <summary>
-        /// Never assigned, so every notify handler returns the default value 0.
+        /// Value returned from every event handler to signal success.
         /// </summary>
-        private static readonly int _eventSuccessStatus;
+        private static readonly int _eventSuccessStatus = 0;
 
         private readonly SldWorks _swApp;
         private readonly List<IxlatoDocument> _documents;
